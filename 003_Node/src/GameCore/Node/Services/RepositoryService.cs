@@ -2,7 +2,6 @@ using System.IO;
 using System.Net.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
-using GameCore.Shared.Models;
 
 namespace GameCore.Node.Services;
 
