@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using GameCore.Shared.DTOs;
 using GameCore.Shared.Helpers;
 
