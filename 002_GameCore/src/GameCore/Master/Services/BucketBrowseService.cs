@@ -35,8 +35,8 @@ public class BucketBrowseService
         _logger = logger;
     }
 
-    public async Task<(List<BucketObjectEntry> Objects, bool Truncated, string NextToken)?>
-        ListObjectsAsync(Guid bucketId, Guid userId, string prefix, string continuationToken)
+    public async Task<(List<BucketObjectEntry> Objects, bool IsTruncated, string NextToken)?>
+        ListObjectsAsync(Guid bucketId, Guid userId, string prefix, string continuationToken = null)
     {
         var ctx = await BeginAsync(bucketId, userId);
         if (ctx is null) return null;

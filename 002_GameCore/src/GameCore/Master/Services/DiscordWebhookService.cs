@@ -170,6 +170,24 @@ public class DiscordWebhookService
         );
     }
 
+    /// <summary>
+    /// Send notification when a Git repo receives a push
+    /// </summary>
+    public async Task NotifyGitPushAsync(GitRepo repo, string username)
+    {
+        // Null means enabled, like the other missing settings; only an explicit false turns it off.
+        var shouldNotify = repo.NotifyOnPush ?? true;
+        if (!shouldNotify) return;
+
+        await SendEmbedAsync(
+            "📦 Git Push",
+            $"**{username}** pushed to **{repo.Name}**",
+            0x7289DA, // Blurple
+            [("Repository", repo.Slug, true)],
+            repo.WebhookUrl
+        );
+    }
+
     private async Task SendEmbedAsync(
         string title,
         string description,

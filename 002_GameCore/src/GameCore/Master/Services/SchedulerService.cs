@@ -156,8 +156,8 @@ public class SchedulerService : BackgroundService
                         await Task.Delay(5000);
                         var serverCheck = await serverService.GetServerByIdAsync(task.ServerId.Value);
                         
-                        // If server gone or state is Stopped/Error, we consider it ready to start
-                        if (serverCheck == null || serverCheck.State == ServerState.Stopped || serverCheck.State == ServerState.Error)
+                        // If server gone or state is Stopped/Crashed, we consider it ready to start
+                        if (serverCheck == null || serverCheck.State == ServerState.Stopped || serverCheck.State == ServerState.Crashed)
                         {
                             isStopped = true;
                             break;
