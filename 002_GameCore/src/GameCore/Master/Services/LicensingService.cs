@@ -35,7 +35,7 @@ public class LicensingService : BackgroundService
         try
         {
             var client = _httpClientFactory.CreateClient();
-            var body = JsonSerializer.Serialize(new { Key = _config["License:Key"] ?? "", Type = LicenseType.Master });
+            var body = JsonSerializer.Serialize(new { Key = _config["License:Key"] ?? "", LicenseType = LicenseType.Master });
             var response = await client.PostAsync(_config["License:ServerUrl"],
                 new StringContent(body, Encoding.UTF8, "application/json"), cancellationToken);
             result = await response.Content.ReadFromJsonAsync<LicenseVerificationResponse>(cancellationToken);
