@@ -203,15 +203,15 @@ public class ServerService
         return key != null;
     }
 
-    public Task<bool> UpdateServerAsync(Guid id) => InstallAsync(id, markInstalling: false);
+    public Task<bool> UpdateServerAsync(Guid id) => InstallAsync(id, markInstalling: false, validate: false);
 
-    public Task<bool> InstallServerAsync(Guid id, bool validate = false) => InstallAsync(id, markInstalling: true);
+    public Task<bool> InstallServerAsync(Guid id, bool validate = false) => InstallAsync(id, markInstalling: true, validate);
 
     /// <summary>
     /// Steam games go through SteamCMD (the buildid becomes InstalledVersion); the others extract
     /// the repository package named by InstalledVersion.
     /// </summary>
-    private async Task<bool> InstallAsync(Guid id, bool markInstalling)
+    private async Task<bool> InstallAsync(Guid id, bool markInstalling, bool validate)
     {
         var (server, connId) = await FindAsync(id);
         if (server == null || connId == null) return false;
@@ -233,7 +233,7 @@ public class ServerService
         bool ok;
         if (server.SteamAppId > 0)
         {
-            var buildId = await CallAsync<string?>(connId, "InstallSteamApp", LongCallTimeout, id, server.SteamAppId.Value, server.RelativePath, server.ForceWindowsPlatform);
+            var buildId = await CallAsync<string?>(connId, "InstallSteamApp", LongCallTimeout, id, server.SteamAppId.Value, server.RelativePath, server.ForceWindowsPlatform, validate);
             ok = buildId != null;
             if (ok) server.InstalledVersion = buildId;
         }
@@ -331,7 +331,8 @@ public class ServerService
                 1 => await _hubContext.Clients.Client(connId).InvokeAsync<T>(method, args[0], cts.Token),
                 2 => await _hubContext.Clients.Client(connId).InvokeAsync<T>(method, args[0], args[1], cts.Token),
                 3 => await _hubContext.Clients.Client(connId).InvokeAsync<T>(method, args[0], args[1], args[2], cts.Token),
-                _ => await _hubContext.Clients.Client(connId).InvokeAsync<T>(method, args[0], args[1], args[2], args[3], cts.Token)
+                4 => await _hubContext.Clients.Client(connId).InvokeAsync<T>(method, args[0], args[1], args[2], args[3], cts.Token),
+                _ => await _hubContext.Clients.Client(connId).InvokeAsync<T>(method, args[0], args[1], args[2], args[3], args[4], cts.Token)
             };
         }
         catch (Exception ex)

@@ -155,7 +155,7 @@ public class HubConnectionService : IAsyncDisposable
         _connection.On<Guid, string, string>(nameof(INodeHub.BackupServer), (id, path) => h.BackupServer(id, path));
 
         // Game installs, repository packages, backups into buckets, agent update
-        _connection.On<Guid, int, string, bool, string?>(nameof(h.InstallSteamApp), (id, app, path, win) => h.InstallSteamApp(id, app, path, win));
+        _connection.On<Guid, int, string, bool, bool, string?>(nameof(h.InstallSteamApp), (id, app, path, win, validate) => h.InstallSteamApp(id, app, path, win, validate));
         _connection.On<string, List<string>>(nameof(h.GetAvailableVersions), g => h.GetAvailableVersions(g));
         _connection.On<string, string>(nameof(h.DownloadToRepository), (g, url) => h.DownloadToRepository(g, url));
         _connection.On<Guid, string, string, string, bool>(nameof(h.InstallFromRepository), (id, g, f, path) => h.InstallFromRepository(id, g, f, path));

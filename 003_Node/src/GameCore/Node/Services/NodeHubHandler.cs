@@ -67,8 +67,8 @@ public class NodeHubHandler : INodeHub
 
     // ── Installs, repository packages, bucket backups, agent update ───────────
 
-    public Task<string?> InstallSteamApp(Guid serverId, int appId, string installPath, bool forceWindowsPlatform) =>
-        Get<SteamCmdService>().InstallOrUpdateAsync(serverId, appId, installPath, validate: false, forceWindowsPlatform);
+    public Task<string?> InstallSteamApp(Guid serverId, int appId, string installPath, bool forceWindowsPlatform, bool validate) =>
+        Get<SteamCmdService>().InstallOrUpdateAsync(serverId, appId, installPath, validate, forceWindowsPlatform);
 
     public List<string> GetAvailableVersions(string gameId) => Get<RepositoryService>().GetAvailableVersions(gameId);
 
