@@ -1,8 +1,6 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
-using System.Security.Claims;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -11,11 +9,7 @@ using GameCore.Master.Hubs;
 using GameCore.Master.Models;
 using GameCore.Master.Services;
 using GameCore.Shared.DTOs;
-using GameCore.Shared.Enums;
-using Microsoft.AspNetCore.Http.Features;
-using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -35,18 +29,9 @@ public sealed class MasterFixture : IAsyncLifetime
     private Process _master = null!;
     private readonly HttpListener _node = new();
 
-    public static string FreeUrl()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
-        listener.Stop();
-        return url;
-    }
-
     public async Task InitializeAsync()
     {
-        var nodeUrl = FreeUrl();
+        var nodeUrl = TestSupport.FreeUrl();
         _node.Prefixes.Add(nodeUrl + "/");
         _node.Start();
         _ = Task.Run(async () =>
@@ -60,24 +45,7 @@ public sealed class MasterFixture : IAsyncLifetime
             }
         });
 
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "GameCore.sln"))) root = Path.GetDirectoryName(root.TrimEnd('/'))!;
-        var configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/'))!);
-        var dll = Path.Combine(root, "002_GameCore", "bin", configuration, "net10.0", "GameCore.Master.dll");
-        var dir = Directory.CreateTempSubdirectory("gc-screens-").FullName;
-        var url = FreeUrl();
-        _master = Process.Start(new ProcessStartInfo("dotnet")
-        {
-            ArgumentList = { dll, "--urls", url, "--Auth:AdminPassword=pw1", $"--ConnectionStrings:Default=Data Source={dir}/gc.db",
-                "--License:ServerUrl=http://127.0.0.1:1/verify" },
-            WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true
-        })!;
-        Http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, CookieContainer = new CookieContainer() }) { BaseAddress = new Uri(url) };
-        string? page = null;
-        for (var i = 0; i < 60 && page == null; i++)
-        {
-            try { page = await Http.GetStringAsync("/login"); } catch (HttpRequestException) { await Task.Delay(500); }
-        }
+        (_master, Http, var page, var dir) = await MasterTestServices.StartMasterAsync();
 
         await using (var db = new AppDbContext(new DbContextOptionsBuilder<AppDbContext>().UseSqlite($"Data Source={dir}/gc.db").Options))
         {
@@ -90,7 +58,7 @@ public sealed class MasterFixture : IAsyncLifetime
             (NodeId, ServerId, RepoId) = (node.Id, server.Id, repo.Id);
         }
 
-        var token = Regex.Match(page!, "name=\"__RequestVerificationToken\" value=\"([^\"]+)\"").Groups[1].Value;
+        var token = Regex.Match(page, "name=\"__RequestVerificationToken\" value=\"([^\"]+)\"").Groups[1].Value;
         await Http.PostAsync("/login", new FormUrlEncodedContent(new Dictionary<string, string>
             { ["__RequestVerificationToken"] = token, ["username"] = "admin", ["password"] = "pw1" }));
     }
@@ -167,25 +135,7 @@ public class MasterScreensApiTests(MasterFixture m) : IClassFixture<MasterFixtur
 /// <summary>The Master's services wired by hand, with a hub context that answers node calls.</summary>
 public class MasterNodeCallsTests
 {
-    private static async Task<ServiceProvider> BuildAsync(IHubContext<NodeHub> hub, string? discordUrl = null)
-    {
-        var services = new ServiceCollection();
-        services.AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["Discord:WebhookUrl"] = discordUrl }).Build());
-        services.AddLogging();
-        services.AddSingleton(hub);
-        services.AddDbContextFactory<AppDbContext>(o => o.UseSqlite($"Data Source={Path.Combine(Path.GetTempPath(), $"gc-calls-{Guid.NewGuid():N}.db")}"));
-        services.AddHttpClient<DiscordWebhookService>();
-        services.AddSingleton<LogCacheService>();
-        services.AddSingleton<DownloadTrackerService>();
-        foreach (var type in new[] { typeof(ActivityLogService), typeof(SettingsService), typeof(ServerService), typeof(BucketService), typeof(GitRepoService), typeof(NodeHub) })
-            services.AddScoped(type);
-        var sp = services.BuildServiceProvider();
-        await using var db = await sp.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContextAsync();
-        await db.Database.EnsureCreatedAsync();
-        return sp;
-    }
-
-    // Registers a node row through the hub (so GetConnectionForNode knows it) and returns the hub bound to that connection.
+    // A fresh node row, connected through the hub.
     private static async Task<(NodeHub Hub, Node Node, IServiceScope Scope)> ConnectNodeAsync(ServiceProvider sp)
     {
         var node = new Node { Name = "n", ApiKey = Guid.NewGuid().ToString("N") };
@@ -194,18 +144,15 @@ public class MasterNodeCallsTests
             db.Nodes.Add(node);
             await db.SaveChangesAsync();
         }
-        var scope = sp.CreateScope();
-        var hub = scope.ServiceProvider.GetRequiredService<NodeHub>();
-        hub.Context = new Caller($"conn-{node.Id}");
-        await hub.RegisterNode(node.ApiKey, OperatingSystemType.Linux, "/srv");
+        var (hub, scope) = await MasterTestServices.ConnectAsync(sp, node);
         return (hub, node, scope);
     }
 
     [Fact]
     public async Task FileCalls_GoUnderTheServerFolder_OfflineNodeGivesNull()
     {
-        var hub = new AnsweringHub();
-        await using var sp = await BuildAsync(hub);
+        var hub = AnsweringHub();
+        await using var sp = await MasterTestServices.BuildAsync(hub);
         var (_, node, scope) = await ConnectNodeAsync(sp);
         Guid online, offline;
         await using (var db = await sp.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContextAsync())
@@ -235,7 +182,7 @@ public class MasterNodeCallsTests
     public async Task GitPush_PostsToRepoWebhook_UnlessNotifyOnPushIsFalse()
     {
         using var discord = new HttpListener();
-        var url = MasterFixture.FreeUrl();
+        var url = TestSupport.FreeUrl();
         discord.Prefixes.Add(url + "/");
         discord.Start();
         var posts = new List<string>();
@@ -249,7 +196,7 @@ public class MasterNodeCallsTests
                 ctx.Response.Close();
             }
         });
-        await using var sp = await BuildAsync(new AnsweringHub(), discordUrl: url + "/global");
+        await using var sp = await MasterTestServices.BuildAsync(AnsweringHub(), discordUrl: url + "/global");
         var (hub, node, scope) = await ConnectNodeAsync(sp);
         await using (var db = await sp.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContextAsync())
         {
@@ -282,38 +229,7 @@ public class MasterNodeCallsTests
         Assert.Null(links.RedeemLinkToken(token));
     }
 
-    private sealed class AnsweringHub : IHubContext<NodeHub>, IHubClients, ISingleClientProxy
-    {
-        public readonly List<string> Invoked = new();
-        IHubClients IHubContext<NodeHub>.Clients => this;
-        IGroupManager IHubContext<NodeHub>.Groups => throw new NotSupportedException();
-        public IClientProxy All => this;
-        public IClientProxy AllExcept(IReadOnlyList<string> excludedConnectionIds) => this;
-        public ISingleClientProxy Client(string connectionId) => this;
-        IClientProxy IHubClients<IClientProxy>.Client(string connectionId) => this;
-        public IClientProxy Clients(IReadOnlyList<string> connectionIds) => this;
-        public IClientProxy Group(string groupName) => this;
-        public IClientProxy GroupExcept(string groupName, IReadOnlyList<string> excludedConnectionIds) => this;
-        public IClientProxy Groups(IReadOnlyList<string> groupNames) => this;
-        public IClientProxy User(string userId) => this;
-        public IClientProxy Users(IReadOnlyList<string> userIds) => this;
-        public Task SendCoreAsync(string method, object?[] args, CancellationToken cancellationToken = default) => Task.CompletedTask;
-        public Task<T> InvokeCoreAsync<T>(string method, object?[] args, CancellationToken cancellationToken = default)
-        {
-            lock (Invoked) Invoked.Add(method + " " + string.Join(" ", args));
-            object? result = typeof(T) == typeof(DirectoryListingDto) ? new DirectoryListingDto() : typeof(T) == typeof(string) ? "" : typeof(T) == typeof(bool) ? true : default(T);
-            return Task.FromResult((T)result!);
-        }
-    }
-
-    private sealed class Caller(string connectionId) : HubCallerContext
-    {
-        public override string ConnectionId => connectionId;
-        public override string? UserIdentifier => null;
-        public override ClaimsPrincipal? User => null;
-        public override IDictionary<object, object?> Items { get; } = new Dictionary<object, object?>();
-        public override IFeatureCollection Features { get; } = new FeatureCollection();
-        public override CancellationToken ConnectionAborted => CancellationToken.None;
-        public override void Abort() { }
-    }
+    // Node calls answer as a node would: an empty listing, an empty file, success.
+    private static HubRecorder AnsweringHub() =>
+        new(t => t == typeof(DirectoryListingDto) ? new DirectoryListingDto() : t == typeof(string) ? "" : t == typeof(bool) ? true : null);
 }

@@ -1,13 +1,9 @@
-using System.Security.Claims;
 using GameCore.Master.Data;
 using GameCore.Master.Hubs;
 using GameCore.Master.Models;
 using GameCore.Master.Services;
 using GameCore.Shared.Enums;
-using Microsoft.AspNetCore.Http.Features;
-using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -17,26 +13,6 @@ using Node = GameCore.Master.Models.Node;
 
 public class NodeHubTests
 {
-    // The Master's services wired as Program.cs wires them, on a fresh SQLite file.
-    private static ServiceProvider BuildServices()
-    {
-        var services = new ServiceCollection();
-        services.AddSingleton<IConfiguration>(new ConfigurationBuilder().Build());
-        services.AddLogging();
-        services.AddDataProtection();
-        services.AddSignalR();
-        services.AddDbContextFactory<AppDbContext>(o => o.UseSqlite($"Data Source={Path.Combine(Path.GetTempPath(), $"gc-hub-{Guid.NewGuid():N}.db")}"));
-        services.AddHttpClient<DiscordWebhookService>();
-        services.AddSingleton<LogCacheService>();
-        services.AddSingleton<DownloadTrackerService>();
-        foreach (var type in new[] { typeof(ActivityLogService), typeof(SettingsService), typeof(ServerService), typeof(BucketService), typeof(GitRepoService), typeof(NodeHub) })
-            services.AddScoped(type);
-        var provider = services.BuildServiceProvider();
-        using var db = provider.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContext();
-        db.Database.EnsureCreated();
-        return provider;
-    }
-
     private static async Task<Node> AddNodeAsync(ServiceProvider sp, int? gameServerLimit = null, int servers = 0)
     {
         await using var db = await sp.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContextAsync();
@@ -50,7 +26,7 @@ public class NodeHubTests
     [Fact]
     public async Task CreateServer_RefusedAtNodeGameServerLimit()
     {
-        await using var sp = BuildServices();
+        await using var sp = await MasterTestServices.BuildAsync();
         var node = await AddNodeAsync(sp, gameServerLimit: 1, servers: 1);
         using var scope = sp.CreateScope();
 
@@ -63,11 +39,11 @@ public class NodeHubTests
     [Fact]
     public async Task RegisterNode_RefusesUnknownKey_AcceptsKnownKey()
     {
-        await using var sp = BuildServices();
+        await using var sp = await MasterTestServices.BuildAsync();
         var node = await AddNodeAsync(sp);
         using var scope = sp.CreateScope();
         var hub = scope.ServiceProvider.GetRequiredService<NodeHub>();
-        hub.Context = new TestContext("conn-1");
+        hub.Context = new CallerContext("conn-1");
 
         Assert.Equal(Guid.Empty, await hub.RegisterNode("wrong", OperatingSystemType.Linux, "/srv"));
         Assert.Null(NodeHub.GetConnectionForNode(node.Id));
@@ -79,16 +55,5 @@ public class NodeHubTests
         Assert.True(row.IsOnline);
         Assert.Equal(OperatingSystemType.Linux, row.OS);
         Assert.Equal("/srv", row.RootDirectory);
-    }
-
-    private sealed class TestContext(string connectionId) : HubCallerContext
-    {
-        public override string ConnectionId => connectionId;
-        public override string? UserIdentifier => null;
-        public override ClaimsPrincipal? User => null;
-        public override IDictionary<object, object?> Items { get; } = new Dictionary<object, object?>();
-        public override IFeatureCollection Features { get; } = new FeatureCollection();
-        public override CancellationToken ConnectionAborted => CancellationToken.None;
-        public override void Abort() { }
     }
 }

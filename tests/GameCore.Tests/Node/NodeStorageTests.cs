@@ -1,87 +1,25 @@
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using GameCore.Shared.DTOs;
 using GameCore.Shared.Enums;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.SignalR;
-using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace GameCore.Tests.Node;
 
-/// <summary>Stands in for the Master's NodeHub: accepts the node and records storage reports.</summary>
-public class StorageMasterHub(ConcurrentQueue<(string Method, object?[] Args)> calls) : Hub
+public class NodeStorageTests : NodeTestHost
 {
-    public Guid RegisterNode(string apiKey, OperatingSystemType os, string root)
-    {
-        calls.Enqueue((nameof(RegisterNode), [Context.ConnectionId]));
-        return Guid.NewGuid();
-    }
-    public void ReportBucketUsage(Guid bucketId, long usedBytes) => calls.Enqueue((nameof(ReportBucketUsage), [bucketId, usedBytes]));
-    public void ReportGitPush(string slug, string username) => calls.Enqueue((nameof(ReportGitPush), [slug, username]));
-}
-
-public class NodeStorageTests : IAsyncLifetime
-{
-    private readonly ConcurrentQueue<(string Method, object?[] Args)> _calls = new();
-    private readonly string _root = Directory.CreateTempSubdirectory("gc-storage-").FullName;
     private readonly HttpClient _http = new();
-    private WebApplication _master = null!;
-    private Process _node = null!;
-    private string _url = "";
     private ISingleClientProxy _nodeClient = null!;
 
-    public async Task InitializeAsync()
+    public override async Task InitializeAsync()
     {
-        var builder = WebApplication.CreateBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
-        builder.Services.AddSignalR();
-        builder.Services.AddSingleton(_calls);
-        _master = builder.Build();
-        _master.MapHub<StorageMasterHub>("/hubs/node");
-        await _master.StartAsync();
-
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        _url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
-        listener.Stop();
-        var repo = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(repo, "GameCore.sln"))) repo = Path.GetDirectoryName(repo)!;
-        var psi = new ProcessStartInfo("dotnet") { WorkingDirectory = _root, RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "GameCore.Node.dll"), "--urls", _url,
-                     $"--Node:MasterUrl={_master.Urls.First()}", "--Node:ApiKey=node-key", $"--Node:RootDirectory={_root}",
-                     $"--Node:SteamCmdPath={Path.Combine(repo, "stubs", "steamcmd.sh")}", $"--License:ServerUrl={_master.Urls.First()}/verify" })
-            psi.ArgumentList.Add(a);
-        _node = Process.Start(psi)!;
-        _node.BeginOutputReadLine();
-        _node.BeginErrorReadLine();
-
-        var connectionId = (string)(await WaitFor("RegisterNode"))[0]!;
-        _nodeClient = _master.Services.GetRequiredService<IHubContext<StorageMasterHub>>().Clients.Client(connectionId);
-    }
-
-    public async Task DisposeAsync()
-    {
-        if (!_node.HasExited) { _node.Kill(entireProcessTree: true); await _node.WaitForExitAsync(); }
-        await _master.DisposeAsync();
-        Directory.Delete(_root, recursive: true);
-    }
-
-    private async Task<object?[]> WaitFor(string method, Func<object?[], bool>? match = null)
-    {
-        for (var i = 0; i < 300; i++)
-        {
-            var hit = _calls.FirstOrDefault(c => c.Method == method && (match?.Invoke(c.Args) ?? true));
-            if (hit.Method != null) return hit.Args;
-            await Task.Delay(100);
-        }
-        throw new TimeoutException($"{method} not received");
+        await base.InitializeAsync();
+        StartNode();
+        _nodeClient = await RegisteredNodeAsync();
     }
 
     /// <summary>Hub messages are fire-and-forget: retries until the node shows their effect.</summary>
@@ -148,20 +86,20 @@ public class NodeStorageTests : IAsyncLifetime
             Entries = [new() { TokenHash = Hash("tok-rw"), Username = "alice", AccessLevel = AccessLevel.ReadWrite },
                        new() { TokenHash = Hash("tok-ro"), Username = "bob", AccessLevel = AccessLevel.ReadOnly }]
         });
-        var refs = $"{_url}/git/proj.git/info/refs?service=";
+        var refs = $"{NodeUrl}/git/proj.git/info/refs?service=";
         Assert.Equal(HttpStatusCode.OK, await Until(() => GitStatusAsync(refs + "git-upload-pack", "tok-rw"), s => s == HttpStatusCode.OK));
 
-        var work = Path.Combine(_root, "work");
+        var work = Path.Combine(Root, "work");
         Directory.CreateDirectory(work);
         File.WriteAllText(Path.Combine(work, "README.md"), "# Proj\n");
         Assert.Equal(0, await GitAsync(work, "init", "-q", "-b", "main"));
         Assert.Equal(0, await GitAsync(work, "add", "."));
         Assert.Equal(0, await GitAsync(work, "-c", "user.name=alice", "-c", "user.email=a@x", "commit", "-qm", "first"));
-        Assert.Equal(0, await GitAsync(work, "push", $"http://alice:tok-rw@{_url[7..]}/git/proj.git", "main"));
+        Assert.Equal(0, await GitAsync(work, "push", $"http://alice:tok-rw@{NodeUrl[7..]}/git/proj.git", "main"));
         await WaitFor("ReportGitPush", a => (string)a[0]! == "proj" && (string)a[1]! == "alice");
 
-        Assert.Equal(0, await GitAsync(_root, "clone", "-q", $"http://bob:tok-ro@{_url[7..]}/git/proj.git", "clone"));
-        Assert.Equal("# Proj\n", File.ReadAllText(Path.Combine(_root, "clone", "README.md")));
+        Assert.Equal(0, await GitAsync(Root, "clone", "-q", $"http://bob:tok-ro@{NodeUrl[7..]}/git/proj.git", "clone"));
+        Assert.Equal("# Proj\n", File.ReadAllText(Path.Combine(Root, "clone", "README.md")));
 
         // Private without a token: 401 with a Basic challenge; read-only user asking to push: 403.
         var anonymous = await _http.GetAsync(refs + "git-upload-pack");
@@ -170,12 +108,12 @@ public class NodeStorageTests : IAsyncLifetime
 
         // Internal API: a web edit becomes a commit on the branch.
         _http.DefaultRequestHeaders.Add("X-Api-Key", "node-key");
-        var commit = await _http.PostAsJsonAsync($"{_url}/api/git-internal/proj/file",
+        var commit = await _http.PostAsJsonAsync($"{NodeUrl}/api/git-internal/proj/file",
             new { branch = "main", path = "docs/a.txt", content = "edited", authorName = "admin", message = "Web edit" });
         Assert.Equal(HttpStatusCode.OK, commit.StatusCode);
-        var log = await _http.GetFromJsonAsync<List<GitCommitDto>>($"{_url}/api/git-internal/proj/log");
+        var log = await _http.GetFromJsonAsync<List<GitCommitDto>>($"{NodeUrl}/api/git-internal/proj/log");
         Assert.Equal(["Web edit", "first"], log!.Select(c => c.Message));
-        var tree = await _http.GetFromJsonAsync<List<GitTreeEntryDto>>($"{_url}/api/git-internal/proj/tree?path=docs");
+        var tree = await _http.GetFromJsonAsync<List<GitTreeEntryDto>>($"{NodeUrl}/api/git-internal/proj/tree?path=docs");
         Assert.Equal(("a.txt", "blob", 6L), (tree![0].Name, tree[0].Type, tree[0].Size));
 
         // A revoked token is refused from then on.
@@ -203,7 +141,7 @@ public class NodeStorageTests : IAsyncLifetime
     /// <summary>Signs as the Master's BucketBrowseService does (UNSIGNED-PAYLOAD for bodies); path and query come strictly encoded, the query sorted.</summary>
     private async Task<(int Status, string Body)> S3Async(string method, string path, string query, string keyId, string secret, string? body = null)
     {
-        var uri = new Uri(_url + path + (query.Length > 0 ? "?" + query : ""));
+        var uri = new Uri(NodeUrl + path + (query.Length > 0 ? "?" + query : ""));
         var now = DateTime.UtcNow;
         var amzDate = now.ToString("yyyyMMddTHHmmssZ");
         var scope = $"{now:yyyyMMdd}/us-east-1/s3/aws4_request";
