@@ -1,7 +1,7 @@
-using System.IO.Compression;
 using System.Net.Http.Json;
 using GameCore.Master.Data;
 using GameCore.Master.Hubs;
+using GameCore.Shared.Helpers;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;
 
@@ -64,7 +64,7 @@ public class UpdateService
             await using (var file = File.Create(zipPath))
                 await download.CopyToAsync(file);
 
-            ZipFile.ExtractToDirectory(zipPath, AppContext.BaseDirectory, overwriteFiles: true);
+            UpdateArchive.ExtractOver(zipPath, AppContext.BaseDirectory);
             File.Delete(zipPath);
             _logger.LogWarning("Master updated to {Version}; stopping so the service manager restarts it", manifest.LatestVersion);
             await _activityLog.LogAsync("Master Update Installed", "System", null, manifest.LatestVersion);

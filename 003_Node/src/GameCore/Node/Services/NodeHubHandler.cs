@@ -155,7 +155,6 @@ public class NodeHubHandler : INodeHub
     /// <summary>Downloads the agent artifact (zip), unpacks it over the running binaries and stops the agent so its service manager restarts it.</summary>
     public async Task<bool> UpdateAgent(string artifactUrl)
     {
-        var baseDir = Path.GetFullPath(AppContext.BaseDirectory);
         var zipPath = Path.Combine(Path.GetTempPath(), $"gamecore-node-{Guid.NewGuid():N}.zip");
         try
         {
@@ -164,18 +163,7 @@ public class NodeHubHandler : INodeHub
             await using (var body = await client.GetStreamAsync(artifactUrl))
                 await body.CopyToAsync(file);
 
-            using (var archive = ZipFile.OpenRead(zipPath))
-            {
-                foreach (var entry in archive.Entries)
-                {
-                    var dest = Path.GetFullPath(Path.Combine(baseDir, entry.FullName));
-                    if (!dest.StartsWith(baseDir, StringComparison.Ordinal) || string.IsNullOrEmpty(entry.Name)) continue;
-                    Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
-                    // A loaded file cannot be overwritten in place, but it can be renamed.
-                    if (File.Exists(dest)) File.Move(dest, dest + ".old", overwrite: true);
-                    entry.ExtractToFile(dest);
-                }
-            }
+            UpdateArchive.ExtractOver(zipPath, AppContext.BaseDirectory);
             _logger.LogInformation("Agent update from {Url} unpacked; stopping to restart", artifactUrl);
             _ = Task.Run(async () =>
             {
