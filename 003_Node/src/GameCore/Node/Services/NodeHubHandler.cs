@@ -112,7 +112,9 @@ public class NodeHubHandler : INodeHub
             }
             else
             {
-                await Task.Run(() => ZipFile.ExtractToDirectory(package, target, overwriteFiles: true));
+                await using var zip = File.OpenRead(package);
+                var result = await Get<FileSystemService>().RestoreFromStreamAsync(installPath, zip);
+                if (!result.StartsWith("Restore completed")) throw new IOException(result);
             }
             await hub.InvokeAsync(nameof(INodeClient.InstallProgress), serverId, 100, $"Installed {fileName}");
             return true;
