@@ -175,6 +175,11 @@ public class MasterNodeCallsTests
             hub.Invoked.Where(i => i.Contains("srv1")));
         Assert.Null(await servers.GetDirectoryContentsAsync(offline, ""));
         Assert.False(await servers.WriteFileAsync(offline, "a", "b"));
+
+        // Deleting stops the process and removes its folder on the node, then the row.
+        Assert.True(await servers.DeleteServerAsync(online));
+        Assert.Equal([$"StopServer {online} False", "DeleteFile srv1"], hub.Invoked.TakeLast(2));
+        Assert.Null(await servers.GetServerByIdAsync(online));
         scope.Dispose();
     }
 
@@ -206,8 +211,8 @@ public class MasterNodeCallsTests
                 new GitRepo { NodeId = node.Id, Name = "Quiet", Slug = "quiet", CreatedByUserId = user.Id, NotifyOnPush = false });
             await db.SaveChangesAsync();
         }
-        await hub.ReportGitPush("mods", "alice");
-        await hub.ReportGitPush("quiet", "alice");
+        await hub.ReportGitPush("mods", "alice", 1);
+        await hub.ReportGitPush("quiet", "alice", 1);
 
         // Only the push to Mods, and to its own webhook (the node-connected notice goes to /global).
         var post = Assert.Single(posts, p => p.Contains("Git Push"));
@@ -215,6 +220,31 @@ public class MasterNodeCallsTests
         Assert.Contains("**alice** pushed to **Mods**", post);
         scope.Dispose();
         discord.Stop();
+    }
+
+    [Fact]
+    public async Task NodeReports_SetRepoSize_AndLastUsedAtOfKeyAndToken()
+    {
+        await using var sp = await MasterTestServices.BuildAsync(AnsweringHub());
+        var (hub, node, scope) = await ConnectNodeAsync(sp);
+        var dbFactory = sp.GetRequiredService<IDbContextFactory<AppDbContext>>();
+        await using (var db = await dbFactory.CreateDbContextAsync())
+        {
+            var user = new User { Username = "u" };
+            db.AddRange(user, new GitRepo { NodeId = node.Id, Name = "Mods", Slug = "mods", CreatedByUserId = user.Id },
+                new BucketAccessKey { UserId = user.Id, AccessKeyId = "AK1" }, new GitAccessToken { UserId = user.Id, TokenHash = "h1" });
+            await db.SaveChangesAsync();
+        }
+
+        await hub.ReportGitPush("mods", "alice", 12345);
+        await hub.ReportAccessKeyUsed("AK1");
+        await hub.ReportGitTokenUsed("h1");
+
+        await using var check = await dbFactory.CreateDbContextAsync();
+        Assert.Equal(12345, (await check.GitRepos.SingleAsync()).SizeBytes);
+        Assert.NotNull((await check.BucketAccessKeys.SingleAsync()).LastUsedAt);
+        Assert.NotNull((await check.GitAccessTokens.SingleAsync()).LastUsedAt);
+        scope.Dispose();
     }
 
     [Fact]

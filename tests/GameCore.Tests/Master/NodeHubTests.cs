@@ -37,6 +37,26 @@ public class NodeHubTests
     }
 
     [Fact]
+    public async Task CreateServer_RefusedOnNodeThatNeverReported_EvenAfterAnotherConnectionReportsForIt()
+    {
+        await using var sp = await MasterTestServices.BuildAsync();
+        var node = new Node { Name = "silent", ApiKey = "key-s" };
+        await using (var db = await sp.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContextAsync())
+        {
+            db.Nodes.Add(node);
+            await db.SaveChangesAsync();
+        }
+        using var scope = sp.CreateScope();
+        var hub = scope.ServiceProvider.GetRequiredService<NodeHub>();
+        hub.Context = new CallerContext("stranger");
+        await hub.ReportNodeInfo(node.Id, "9.9.9", "http://evil", null);
+
+        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => scope.ServiceProvider.GetRequiredService<ServerService>()
+            .CreateServerAsync(node.Id, "first", "", "run.sh", "", 0, false, null, null, false));
+        Assert.Contains("allows 0 server(s)", ex.Message);
+    }
+
+    [Fact]
     public async Task RegisterNode_RefusesUnknownKey_AcceptsKnownKey()
     {
         await using var sp = await MasterTestServices.BuildAsync();

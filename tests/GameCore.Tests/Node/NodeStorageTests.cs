@@ -47,6 +47,7 @@ public class NodeStorageTests : NodeTestHost
 
         var listing = await Until(() => S3Async("GET", "/b1", "", "AK1", "secret1"), r => r.Status == 200);
         Assert.Equal(200, listing.Status);
+        await WaitFor("ReportAccessKeyUsed", a => (string)a[0]! == "AK1");
         foreach (var key in new[] { "a/x.txt", "a/y.txt", "b%20c.txt" })
             Assert.Equal(200, (await S3Async("PUT", "/b1/" + key, "", "AK1", "secret1", "hello")).Status);
         await WaitFor("ReportBucketUsage", a => (Guid)a[0]! == bucketId && (long)a[1]! == 15);
@@ -96,7 +97,8 @@ public class NodeStorageTests : NodeTestHost
         Assert.Equal(0, await GitAsync(work, "add", "."));
         Assert.Equal(0, await GitAsync(work, "-c", "user.name=alice", "-c", "user.email=a@x", "commit", "-qm", "first"));
         Assert.Equal(0, await GitAsync(work, "push", $"http://alice:tok-rw@{NodeUrl[7..]}/git/proj.git", "main"));
-        await WaitFor("ReportGitPush", a => (string)a[0]! == "proj" && (string)a[1]! == "alice");
+        await WaitFor("ReportGitPush", a => (string)a[0]! == "proj" && (string)a[1]! == "alice" && (long)a[2]! > 0);
+        await WaitFor("ReportGitTokenUsed", a => (string)a[0]! == Hash("tok-rw"));
 
         Assert.Equal(0, await GitAsync(Root, "clone", "-q", $"http://bob:tok-ro@{NodeUrl[7..]}/git/proj.git", "clone"));
         Assert.Equal("# Proj\n", File.ReadAllText(Path.Combine(Root, "clone", "README.md")));

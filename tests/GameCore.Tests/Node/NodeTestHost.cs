@@ -31,7 +31,9 @@ public class FakeMasterHub(ConcurrentQueue<(string Method, object?[] Args)> call
     public void InstallProgress(Guid serverId, int pct, string status) => Add(nameof(InstallProgress), pct, status);
     public void BackupComplete(Guid serverId, string path, long size) => Add(nameof(BackupComplete), path, size);
     public void ReportBucketUsage(Guid bucketId, long usedBytes) => Add(nameof(ReportBucketUsage), bucketId, usedBytes);
-    public void ReportGitPush(string slug, string username) => Add(nameof(ReportGitPush), slug, username);
+    public void ReportGitPush(string slug, string username, long sizeBytes) => Add(nameof(ReportGitPush), slug, username, sizeBytes);
+    public void ReportAccessKeyUsed(string accessKeyId) => Add(nameof(ReportAccessKeyUsed), accessKeyId);
+    public void ReportGitTokenUsed(string tokenHash) => Add(nameof(ReportGitTokenUsed), tokenHash);
 }
 
 /// <summary>Hosts FakeMasterHub and the licence server stand-in, and starts the built node agent against them.</summary>

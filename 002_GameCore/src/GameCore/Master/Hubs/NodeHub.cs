@@ -224,6 +224,8 @@ public class NodeHub : Hub, INodeClient
 
     public async Task ReportNodeInfo(Guid nodeId, string version, string apiUrl, int? gameServerLimit)
     {
+        // Only the node that registered on this connection may report for itself.
+        if (GetNodeForConnection(Context.ConnectionId) != nodeId) return;
         await using var db = await _dbFactory.CreateDbContextAsync();
         var node = await db.Nodes.FindAsync(nodeId);
         if (node == null) return;
@@ -239,12 +241,32 @@ public class NodeHub : Hub, INodeClient
         return Task.CompletedTask;
     }
 
-    public async Task ReportGitPush(string slug, string username)
+    /// <summary>The node measures the bare repo on disk after the push and sends its size.</summary>
+    public async Task ReportGitPush(string slug, string username, long sizeBytes)
     {
         await using var db = await _dbFactory.CreateDbContextAsync();
         var nodeId = GetNodeForConnection(Context.ConnectionId);
         var repo = await db.GitRepos.FirstOrDefaultAsync(r => r.Slug == slug && r.NodeId == nodeId);
         await _activityLog.LogAsync("Git Push", "GitRepo", repo?.Id, slug, $"Pushed by {username}");
-        if (repo != null) await _discord.NotifyGitPushAsync(repo, username);
+        if (repo == null) return;
+        repo.SizeBytes = sizeBytes;
+        await db.SaveChangesAsync();
+        await _discord.NotifyGitPushAsync(repo, username);
+    }
+
+    /// <summary>The node accepted a request signed with this access key.</summary>
+    public async Task ReportAccessKeyUsed(string accessKeyId)
+    {
+        if (GetNodeForConnection(Context.ConnectionId) == null) return;
+        await using var db = await _dbFactory.CreateDbContextAsync();
+        await db.BucketAccessKeys.Where(k => k.AccessKeyId == accessKeyId).ExecuteUpdateAsync(k => k.SetProperty(x => x.LastUsedAt, DateTime.UtcNow));
+    }
+
+    /// <summary>The node accepted a Git request authenticated with the token of this hash.</summary>
+    public async Task ReportGitTokenUsed(string tokenHash)
+    {
+        if (GetNodeForConnection(Context.ConnectionId) == null) return;
+        await using var db = await _dbFactory.CreateDbContextAsync();
+        await db.GitAccessTokens.Where(t => t.TokenHash == tokenHash).ExecuteUpdateAsync(t => t.SetProperty(x => x.LastUsedAt, DateTime.UtcNow));
     }
 }

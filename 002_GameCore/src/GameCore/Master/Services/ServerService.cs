@@ -107,11 +107,22 @@ public class ServerService
         return server;
     }
 
+    /// <summary>
+    /// On an online node the server is stopped and its folder removed first; an empty path would
+    /// name the whole Servers root, so no folder is deleted then.
+    /// </summary>
     public async Task<bool> DeleteServerAsync(Guid id)
     {
         await using var db = await _dbFactory.CreateDbContextAsync();
         var server = await db.Servers.FindAsync(id);
         if (server == null) return false;
+        var connId = NodeHub.GetConnectionForNode(server.NodeId);
+        if (connId != null)
+        {
+            await CallAsync<bool>(connId, "StopServer", CallTimeout, id, false);
+            if (!string.IsNullOrWhiteSpace(server.RelativePath))
+                await CallAsync<bool>(connId, "DeleteFile", CallTimeout, server.RelativePath);
+        }
         db.Servers.Remove(server);
         await db.SaveChangesAsync();
         await _activityLog.LogAsync("Server Deleted", "Server", id, server.Name);

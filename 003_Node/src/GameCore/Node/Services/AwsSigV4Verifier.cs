@@ -23,10 +23,12 @@ public class AwsSigV4Verifier
 {
     private const string Algorithm = "AWS4-HMAC-SHA256";
     private readonly BucketAccessCacheService _cache;
+    private readonly HubConnectionService _hub;
 
-    public AwsSigV4Verifier(BucketAccessCacheService cache)
+    public AwsSigV4Verifier(BucketAccessCacheService cache, HubConnectionService hub)
     {
         _cache = cache;
+        _hub = hub;
     }
 
     public Task<SigV4Result> VerifyAsync(HttpRequest request)
@@ -83,6 +85,8 @@ public class AwsSigV4Verifier
         if (!CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(expected), Encoding.ASCII.GetBytes(signature)))
             return Task.FromResult(Fail("SignatureDoesNotMatch", "The request signature we calculated does not match the signature you provided. Check your key and signing method."));
 
+        // The Master records the key's LastUsedAt; the message never throws, so it is not awaited.
+        _ = _hub.InvokeAsync("ReportAccessKeyUsed", key.AccessKeyId);
         return Task.FromResult(new SigV4Result
         {
             Success = true,

@@ -81,6 +81,7 @@ public class GitHttpBackendService
             await ctx.Response.WriteAsync("You do not have write access to this repository");
             return;
         }
+        if (user is not null) await _hub.InvokeAsync("ReportGitTokenUsed", user.TokenHash);
 
         var psi = CreateGitStartInfo(null, ["http-backend"]);
         psi.RedirectStandardInput = true;
@@ -148,7 +149,8 @@ public class GitHttpBackendService
         else if (isPush && HttpMethods.IsPost(ctx.Request.Method) && ctx.Response.StatusCode == 200)
         {
             _logger.LogInformation("Push to {Slug} by {User}", slug, user!.Username);
-            await _hub.InvokeAsync("ReportGitPush", slug, user.Username);
+            var size = Directory.EnumerateFiles(repoDir, "*", SearchOption.AllDirectories).Sum(f => new FileInfo(f).Length);
+            await _hub.InvokeAsync("ReportGitPush", slug, user.Username, size);
         }
     }
 
