@@ -35,6 +35,8 @@ public class AppDbContext : DbContext
 
         modelBuilder.Entity<User>().HasIndex(u => u.Username).IsUnique();
         modelBuilder.Entity<Node>().HasIndex(n => n.ApiKey).IsUnique();
+        // A node row allows no game servers until its agent reports its licence limit.
+        modelBuilder.Entity<Node>().Property(n => n.GameServerLimit).HasDefaultValue(0);
         modelBuilder.Entity<GitRepo>().HasIndex(r => r.Slug).IsUnique();
         modelBuilder.Entity<Bucket>().HasIndex(b => new { b.NodeId, b.Slug }).IsUnique();
         modelBuilder.Entity<BucketAccessKey>().HasIndex(k => k.AccessKeyId).IsUnique();
