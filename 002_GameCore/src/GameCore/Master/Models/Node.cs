@@ -14,8 +14,8 @@ public class Node
     public bool IsOnline { get; set; }
     public DateTime? LastSeen { get; set; }
     public string RootDirectory { get; set; } = string.Empty;
-    /// <summary>null or -1 = unlimited, 0 = none (the node's licence); 0 until the node reports its limit.</summary>
-    public int? GameServerLimit { get; set; } = 0;
+    /// <summary>null or -1 = unlimited, 0 = none (the node's licence); the database makes it 0 until the node reports its limit.</summary>
+    public int? GameServerLimit { get; set; }
     public string? SteamUsername { get; set; }
     public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
     public List<Server> Servers { get; set; } = new();
