@@ -103,6 +103,9 @@ public class MasterCoreTests
         await keys.DeactivateKeyAsync(revokedKey.Id);
         var bucketSync = (BucketFullSyncDto)hub.Sent.Last(s => s.Method == "SyncAllBucketAccess").Args[0]!;
         Assert.Equal([keptKey.AccessKeyId], bucketSync.Credentials.Select(c => c.AccessKeyId));
+        // Unassigning the user's last bucket on the node takes their key off the node too.
+        await sp.GetRequiredService<BucketService>().UnassignUserAsync(bucket.Id, user.Id);
+        Assert.Empty(((BucketFullSyncDto)hub.Sent.Last(s => s.Method == "SyncAllBucketAccess").Args[0]!).Credentials);
 
         await sp.GetRequiredService<GitRepoService>().CreateAsync(node.Id, "r", "repo", "", "main", true, user.Id);
         var tokens = sp.GetRequiredService<GitAccessTokenService>();
@@ -112,6 +115,17 @@ public class MasterCoreTests
         Assert.Equal(revoked.TokenHash, hub.Sent.Last(s => s.Method == "RevokeGitAccessToken").Args[0]);
         var gitSync = (GitAccessSyncDto)hub.Sent.Last(s => s.Method == "SyncGitAccess").Args[0]!;
         Assert.Equal([kept.TokenHash], gitSync.Entries.Select(e => e.TokenHash));
+    }
+
+    [Fact]
+    public async Task RepoImport_OnOfflineNode_RefusedWithoutRecord()
+    {
+        await using var sp = await MasterTestServices.BuildAsync();
+        var (node, user) = await AddNodeAndUserAsync(sp);
+
+        Assert.Null(await sp.GetRequiredService<GitRepoService>().ImportAsync(node.Id, "Imported", "imported", "", false, "https://example.com/r.git", null, null, user.Id));
+        await using var db = await sp.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContextAsync();
+        Assert.False(await db.GitRepos.AnyAsync());
     }
 
     [Fact]

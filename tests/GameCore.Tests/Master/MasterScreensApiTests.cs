@@ -218,6 +218,8 @@ public class MasterNodeCallsTests
         var post = Assert.Single(posts, p => p.Contains("Git Push"));
         Assert.StartsWith("/repo ", post);
         Assert.Contains("**alice** pushed to **Mods**", post);
+        // The Settings page's test message reports a webhook that cannot be reached.
+        await Assert.ThrowsAsync<HttpRequestException>(() => sp.GetRequiredService<DiscordWebhookService>().SendTestNotificationAsync("http://127.0.0.1:1/webhook"));
         scope.Dispose();
         discord.Stop();
     }

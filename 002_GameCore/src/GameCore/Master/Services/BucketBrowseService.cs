@@ -47,7 +47,7 @@ public class BucketBrowseService
         if (!string.IsNullOrEmpty(prefix)) query["prefix"] = prefix;
         if (!string.IsNullOrEmpty(continuationToken)) query["continuation-token"] = continuationToken;
 
-        var response = await SendSignedAsync(ctx, HttpMethod.Get, key: "", query: query);
+        using var response = await SendSignedAsync(ctx, HttpMethod.Get, key: "", query: query);
         if (response is null || !response.IsSuccessStatusCode) return null;
 
         var xml = await response.Content.ReadAsStringAsync();
@@ -85,7 +85,7 @@ public class BucketBrowseService
         var ctx = await BeginAsync(bucketId, userId);
         if (ctx is null) return false;
 
-        var response = await SendSignedAsync(ctx, HttpMethod.Delete, key, null);
+        using var response = await SendSignedAsync(ctx, HttpMethod.Delete, key, null);
         return response is not null && response.IsSuccessStatusCode;
     }
 
@@ -99,7 +99,7 @@ public class BucketBrowseService
         var ctx = await BeginAsync(bucketId, userId);
         if (ctx is null) return (false, "No bucket access");
 
-        var response = await SendSignedAsync(ctx, HttpMethod.Put, key, null, body, contentType, contentLength);
+        using var response = await SendSignedAsync(ctx, HttpMethod.Put, key, null, body, contentType, contentLength);
         if (response is null) return (false, "Failed to reach hosting node");
         if (response.IsSuccessStatusCode) return (true, null);
 
@@ -163,6 +163,10 @@ public class BucketBrowseService
                 : "?" + string.Join('&', query.OrderBy(kv => kv.Key, StringComparer.Ordinal)
                     .Select(kv => UriEncode(kv.Key, encodeSlash: true) + "=" + UriEncode(kv.Value, encodeSlash: true)));
             var fullUri = new Uri(baseUrl + path + queryString);
+            // Uri folds "." and ".." segments of the key, so a key that would climb out of the
+            // bucket's path is refused.
+            if (!string.IsNullOrEmpty(key) && !fullUri.AbsolutePath.StartsWith(new Uri(baseUrl + "/" + ctx.Bucket.Slug + "/").AbsolutePath, StringComparison.Ordinal))
+                return null;
 
             using var request = new HttpRequestMessage(method, fullUri);
             var hasBody = body is not null;

@@ -283,9 +283,9 @@ public class BucketService
         db.BucketAssignments.Remove(assignment);
         await db.SaveChangesAsync();
         await _activityLog.LogAsync("Bucket Access Revoked", "Bucket", bucketId, null, $"User {userId}");
-        // After the last assignment on a node is removed, the entry list is empty and nothing is
-        // sent, so the node receives no message for this removal.
-        await PushAccessSyncForUserAsync(bucket.NodeId, userId);
+        // A full resync replaces every grant on the node, so the removed one is dropped there even
+        // when it was the user's last assignment on that node.
+        await PushFullResyncAsync(bucket.NodeId);
         return true;
     }
 

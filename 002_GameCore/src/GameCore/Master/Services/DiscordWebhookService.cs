@@ -60,7 +60,8 @@ public class DiscordWebhookService
             "🧪 Test Notification",
             "Discord integration is working correctly!",
             0x9B59B6, // Purple
-            webhookUrl: webhookUrl
+            webhookUrl: webhookUrl,
+            throwOnError: true
         );
     }
 
@@ -193,7 +194,8 @@ public class DiscordWebhookService
         string description,
         int color,
         (string Name, string Value, bool Inline)[]? fields = null,
-        string? webhookUrl = null)
+        string? webhookUrl = null,
+        bool throwOnError = false)
     {
         // Only null falls back to the configured URL. An empty per-server string is not replaced
         // and causes the notification to be skipped below.
@@ -205,7 +207,8 @@ public class DiscordWebhookService
         }
 
         // Send errors are logged and swallowed, so a Discord outage never fails the server or node
-        // operation that triggered the notification.
+        // operation that triggered the notification. The test notification (throwOnError) lets
+        // them reach its caller.
         try
         {
             var embed = new
@@ -230,9 +233,10 @@ public class DiscordWebhookService
             if (!response.IsSuccessStatusCode)
             {
                 _logger.LogWarning("Discord webhook failed: {StatusCode}", response.StatusCode);
+                if (throwOnError) response.EnsureSuccessStatusCode();
             }
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!throwOnError)
         {
             _logger.LogError(ex, "Failed to send Discord webhook");
         }

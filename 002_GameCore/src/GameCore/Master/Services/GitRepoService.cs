@@ -242,6 +242,13 @@ public class GitRepoService
             _logger.LogWarning("Rejected Git repo import: slug '{Slug}' already exists", slug);
             return null;
         }
+        // Only the node can clone the source, and the record keeps no source to clone it later.
+        var connectionId = NodeHub.GetConnectionForNode(nodeId);
+        if (connectionId is null)
+        {
+            _logger.LogWarning("Rejected Git repo import: node {NodeId} is offline", nodeId);
+            return null;
+        }
 
         // Until Git repo records learn the imported remote's real default branch,
         // start new imports from the same default as newly-created repositories.
@@ -260,7 +267,7 @@ public class GitRepoService
 
         await _activityLog.LogAsync("Git Repo Imported", "GitRepo", repo.Id, repo.Name, $"Imported on node {nodeId}", createdByUserId);
 
-        var connectionId = NodeHub.GetConnectionForNode(nodeId);
+        connectionId = NodeHub.GetConnectionForNode(nodeId);
         if (connectionId is not null)
         {
             await _hubContext.Clients.Client(connectionId)
@@ -538,11 +545,15 @@ public class GitRepoService
     {
         var (client, baseUrl, slug) = await BeginNodeRequestAsync(repoId);
         if (client is null) return null;
+        // The client is released on return, or when the request throws; the response stream it
+        // handed out stays readable, and disposing that stream releases the response.
+        using var requestClient = client;
 
         var url = $"{baseUrl}/api/git-internal/{slug}/raw?ref={Uri.EscapeDataString(gitRef)}&path={Uri.EscapeDataString(path)}";
         var response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
         if (!response.IsSuccessStatusCode)
         {
+            response.Dispose();
             client.Dispose();
             return null;
         }

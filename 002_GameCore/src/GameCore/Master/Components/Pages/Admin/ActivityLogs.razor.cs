@@ -51,7 +51,7 @@ public partial class ActivityLogs : ComponentBase
         // Same first-match order as ActionTagClass; keep both lists aligned.
         return a switch
         {
-            _ when a.Contains("start") => "▶️",
+            _ when a.Contains("start") && !a.Contains("restart") => "▶️",
             _ when a.Contains("stop") => "⏹️",
             _ when a.Contains("create") || a.Contains("add") => "➕",
             _ when a.Contains("update") || a.Contains("edit") || a.Contains("change") => "✏️",

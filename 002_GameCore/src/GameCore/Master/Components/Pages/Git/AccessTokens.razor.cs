@@ -5,6 +5,7 @@ using GameCore.Master.Models;
 using GameCore.Master.Services;
 using GameCore.Shared.DTOs;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Http;
@@ -19,7 +20,7 @@ namespace GameCore.Master.Components.Pages.Git;
 public class AccessTokens : ComponentBase
 {
     [Inject] private NavigationManager Navigation { get; set; } = null!;
-    [Inject] private IHttpContextAccessor HttpContextAccessor { get; set; } = null!;
+    [Inject] private AuthenticationStateProvider AuthStateProvider { get; set; } = null!;
     [Inject] private GitAccessTokenService GitAccessTokenService { get; set; } = null!;
 
     private List<GitAccessTokenDto> _tokens = [];
@@ -239,14 +240,13 @@ public class AccessTokens : ComponentBase
 
     protected override async Task OnInitializedAsync()
     {
-        // HttpContext can be null, so each step uses null-conditional access. A missing context
-        // ends up as a null claim value that TryParse then rejects.
-        var user = HttpContextAccessor.HttpContext?.User;
-        var userIdClaim = user?.FindFirst(ClaimTypes.NameIdentifier)?.Value;
-        // A missing or unparsable name-identifier claim leaves _currentUserId at its default
-        // value, and the page still loads tokens for that id, because the TryParse result is not
-        // checked.
-        Guid.TryParse(userIdClaim, out _currentUserId);
+        // The authentication state carries the signed-in user over the interactive circuit too,
+        // where no HTTP context may be available.
+        var user = (await AuthStateProvider.GetAuthenticationStateAsync()).User;
+        var userIdClaim = user.FindFirst(ClaimTypes.NameIdentifier)?.Value;
+        // A missing or unparsable name-identifier claim denies the page instead of loading tokens
+        // for an empty id.
+        if (!Guid.TryParse(userIdClaim, out _currentUserId)) { Navigation.NavigateTo("/403"); return; }
         await LoadData();
     }
 

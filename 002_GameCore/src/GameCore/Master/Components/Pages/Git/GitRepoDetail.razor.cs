@@ -2,7 +2,10 @@ using GameCore.Master.Components.Shared;
 using GameCore.Master.Services;
 using GameCore.Shared.DTOs;
 using Markdig;
+using Markdig.Syntax;
+using Markdig.Syntax.Inlines;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Http;
@@ -17,7 +20,7 @@ public class GitRepoDetail : ComponentBase
 {
     [Inject] private IJSRuntime JS { get; set; } = null!;
     [Inject] private NavigationManager Navigation { get; set; } = null!;
-    [Inject] private IHttpContextAccessor HttpContextAccessor { get; set; } = null!;
+    [Inject] private AuthenticationStateProvider AuthStateProvider { get; set; } = null!;
     [Inject] private GitRepoService GitRepoService { get; set; } = null!;
 
     [Parameter] public string Slug { get; set; } = "";
@@ -620,15 +623,16 @@ public class GitRepoDetail : ComponentBase
     }
 
     /// <summary>
-    /// The user id is read once, at initialization, from the HTTP context's NameIdentifier claim.
+    /// The user id is read once, at initialization, from the authentication state's
+    /// NameIdentifier claim.
     /// </summary>
     protected override async Task OnInitializedAsync()
     {
-        var httpContext = HttpContextAccessor.HttpContext;
-        var userId = httpContext?.User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
-        // If the claim is missing or is not a GUID, TryParse fails and _currentUserId stays at its
-        // default value. That value is then passed to every service call that takes a user.
-        Guid.TryParse(userId, out _currentUserId);
+        var authState = await AuthStateProvider.GetAuthenticationStateAsync();
+        var userId = authState.User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
+        // If the claim is missing or is not a GUID, the page is denied instead of passing an empty
+        // id to every service call that takes a user.
+        if (!Guid.TryParse(userId, out _currentUserId)) { Navigation.NavigateTo("/403"); return; }
 
         await LoadRepoAsync();
     }
@@ -659,6 +663,8 @@ public class GitRepoDetail : ComponentBase
         // above.
         await LoadTreeAsync();
         await LoadCodeExtrasAsync();
+        // The sidebar shows contributors on every tab, so they load with the repository.
+        _contributors = await GitRepoService.GetContributorsAsync(_repo.Id, _currentRef);
     }
 
     private async Task LoadTreeAsync()
@@ -681,10 +687,27 @@ public class GitRepoDetail : ComponentBase
             _readme = null;
         }
 
-        // The markdown is converted once here when loaded, not on every render.
+        // The markdown is converted once here when loaded, not on every render. Link targets with
+        // a scheme other than http, https or mailto (a script URL, say) are emptied first, because
+        // the HTML is inserted as live markup.
+        var document = Markdig.Markdown.Parse(_readme ?? "", MarkdownPipeline);
+        foreach (var link in document.Descendants<LinkInline>().Where(l => !IsSafeLinkTarget(l.Url)))
+            link.Url = "";
+        foreach (var link in document.Descendants<AutolinkInline>().Where(l => !IsSafeLinkTarget(l.Url)))
+            link.Url = "";
         _readmeHtml = !string.IsNullOrEmpty(_readme)
-            ? (MarkupString)Markdig.Markdown.ToHtml(_readme, MarkdownPipeline)
+            ? (MarkupString)document.ToHtml(MarkdownPipeline)
             : default;
+    }
+
+    /// <summary>
+    /// A link target is kept when it is relative (no ':' before its first '/', '?' or '#') or
+    /// uses http, https or mailto.
+    /// </summary>
+    private static bool IsSafeLinkTarget(string? url)
+    {
+        var head = (url ?? "").Split('/', '?', '#')[0];
+        return !head.Contains(':') || System.Text.RegularExpressions.Regex.IsMatch(head, "^(https?|mailto):", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
     }
 
     private void SelectCodeTab()
@@ -718,6 +741,8 @@ public class GitRepoDetail : ComponentBase
         // selected branch.
         _currentPath = "";
         _commits = null;
+        // An open file belongs to the old branch, so its view (and any edit) is closed.
+        CloseFileView();
 
         await LoadTreeAsync();
         await LoadCodeExtrasAsync();

@@ -3,6 +3,7 @@ using GameCore.Master.Models;
 using GameCore.Master.Services;
 using GameCore.Shared.DTOs;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Http;
@@ -15,7 +16,7 @@ namespace GameCore.Master.Components.Pages.Git;
 public class GitRepoList : ComponentBase
 {
     [Inject] private NavigationManager Navigation { get; set; } = default!;
-    [Inject] private IHttpContextAccessor HttpContextAccessor { get; set; } = default!;
+    [Inject] private AuthenticationStateProvider AuthStateProvider { get; set; } = default!;
     [Inject] private NodeService NodeService { get; set; } = default!;
     [Inject] private GitRepoService GitRepoService { get; set; } = default!;
 
@@ -62,12 +63,11 @@ public class GitRepoList : ComponentBase
 
     protected override async Task OnInitializedAsync()
     {
-        var claim = HttpContextAccessor.HttpContext?.User
+        var claim = (await AuthStateProvider.GetAuthenticationStateAsync()).User
             .FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value;
-        // HttpContext can be null once the page runs over a circuit, and the claim may be missing
-        // or not a Guid. In either case TryParse leaves _currentUserId as Guid.Empty, and that
-        // value is passed to every service call that takes a user id.
-        Guid.TryParse(claim, out _currentUserId);
+        // The authentication state carries the user over the circuit too. A claim that is missing
+        // or not a Guid denies the page instead of passing Guid.Empty to every service call.
+        if (!Guid.TryParse(claim, out _currentUserId)) { Navigation.NavigateTo("/403"); return; }
 
         await LoadData();
     }
@@ -164,7 +164,7 @@ public class GitRepoList : ComponentBase
 
         if (repo is null)
         {
-            _importError = "Failed to start import - check the name/slug isn't taken and the source URL is a valid http(s) address.";
+            _importError = "Failed to start import - check the name/slug isn't taken, the node is online and the source URL is a valid http(s) address.";
             return;
         }
 
@@ -467,7 +467,7 @@ public class GitRepoList : ComponentBase
         builder.CloseElement();
 
         builder.OpenElement(51, "span");
-        builder.AddContent(52, "Updated ");
+        builder.AddContent(52, "Created ");
         builder.AddContent(53, UiHelpers.RelativeTime(repo.CreatedAt));
         builder.CloseElement();
 

@@ -248,7 +248,7 @@ public class NodeList : ComponentBase
         builder.AddAttribute(10, "data-label", "VERSION");
         builder.AddAttribute(11, "class", "text-mono text-muted");
         builder.AddAttribute(12, "style", "font-size:12.5px");
-        builder.AddContent(13, string.IsNullOrEmpty(node.Version) ? "v1.1.2" : "v" + node.Version);
+        builder.AddContent(13, string.IsNullOrEmpty(node.Version) ? "unknown" : "v" + node.Version);
         builder.CloseElement();
 
         builder.OpenElement(14, "td");

@@ -139,8 +139,16 @@ public partial class ServerList : ComponentBase, IDisposable
         {
             while (_timer is not null && await _timer.WaitForNextTickAsync(_cts.Token))
             {
-                await LoadData();
-                await InvokeAsync(StateHasChanged);
+                // A failed refresh is logged and the next tick tries again.
+                try
+                {
+                    await LoadData();
+                    await InvokeAsync(StateHasChanged);
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    Logger.LogError(ex, "Refreshing the server list failed");
+                }
             }
         }
         catch (OperationCanceledException) { }
@@ -182,7 +190,8 @@ public partial class ServerList : ComponentBase, IDisposable
         var allServers = await ServerService.GetAllServersAsync();
         if (_isAdmin)
         {
-            _servers = allServers;
+            // A node admin sees only the servers on the nodes assigned to them.
+            _servers = _isNodeAdmin ? allServers.Where(s => _nodes.Any(n => n.Id == s.NodeId)).ToList() : allServers;
         }
         else
         {
@@ -195,6 +204,8 @@ public partial class ServerList : ComponentBase, IDisposable
     private void ShowCreateModal()
     {
         _showModal = true;
+        _errorMessage = null;
+        _newServerAutoStart = false;
         _selectedNodeId = "";
         _selectedGameId = "";
         _newServerName = "";
@@ -359,6 +370,8 @@ public partial class ServerList : ComponentBase, IDisposable
         _updateSelectedVersion = server.InstalledVersion ?? "";
         _updateDownloadUrl = "";
         _updateDownloadStatus = "";
+        _isUpdateDownloading = false;
+        _serverToUpdateGameId = "";
         _showUpdateModal = true;
 
         var gameId = server.GameId;

@@ -525,8 +525,10 @@ public class Settings : ComponentBase
             await SettingsService.SetValueAsync("Discord:NotifyNodeConnect", _notifyNodeConnect.ToString());
             await SettingsService.SetValueAsync("Discord:NotifyNodeDisconnect", _notifyNodeDisconnect.ToString());
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            _discordSuccess = false;
+            _discordMessage = $"Failed to save notification settings: {ex.Message}";
         }
     }
 
@@ -546,8 +548,9 @@ public class Settings : ComponentBase
             return;
         }
 
-        // We'll assume logging in as 'admin' for this simple version.
-        var success = await AuthService.ChangePasswordAsync("admin", _currentPassword, _newPassword);
+        // The password of the signed-in user is changed.
+        var username = (await AuthStateProvider.GetAuthenticationStateAsync()).User.Identity?.Name ?? "";
+        var success = await AuthService.ChangePasswordAsync(username, _currentPassword, _newPassword);
         
         if (success)
         {

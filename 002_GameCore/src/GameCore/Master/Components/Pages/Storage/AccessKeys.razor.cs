@@ -3,6 +3,7 @@ using GameCore.Master.Services;
 using GameCore.Shared.DTOs;
 using System.Security.Claims;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Http;
@@ -17,7 +18,7 @@ public class AccessKeys : ComponentBase
     private NavigationManager Navigation { get; set; } = null!;
 
     [Inject]
-    private IHttpContextAccessor HttpContextAccessor { get; set; } = null!;
+    private AuthenticationStateProvider AuthStateProvider { get; set; } = null!;
 
     [Inject]
     private BucketAccessKeyService BucketAccessKeyService { get; set; } = null!;
@@ -249,15 +250,13 @@ public class AccessKeys : ComponentBase
 
     protected override async Task OnInitializedAsync()
     {
-        // HttpContext is read once during initialization. With interactive server rendering, later
-        // event handlers run over the circuit, where this accessor may give no usable request, so
-        // the user id is captured up front.
-        var userIdStr = HttpContextAccessor.HttpContext?.User
-            ?.FindFirst(ClaimTypes.NameIdentifier)?.Value;
-        // If the NameIdentifier claim is missing or not a GUID, TryParse leaves _currentUserId as
-        // Guid.Empty, and every later load, create and revoke call runs with that empty id instead
-        // of failing here.
-        Guid.TryParse(userIdStr, out _currentUserId);
+        // The user id is read once, from the authentication state, which the interactive circuit
+        // carries too, and captured for later event handlers.
+        var userIdStr = (await AuthStateProvider.GetAuthenticationStateAsync()).User
+            .FindFirst(ClaimTypes.NameIdentifier)?.Value;
+        // If the NameIdentifier claim is missing or not a GUID, the page is denied instead of
+        // loading, creating and revoking keys for an empty id.
+        if (!Guid.TryParse(userIdStr, out _currentUserId)) { Navigation.NavigateTo("/403"); return; }
 
         await LoadData();
     }

@@ -6,6 +6,7 @@ using GameCore.Master.Components.Shared;
 using GameCore.Master.Services;
 using GameCore.Shared.DTOs;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
@@ -21,7 +22,7 @@ public class BucketDetail : ComponentBase
     [Inject] private BucketService BucketService { get; set; } = default!;
     [Inject] private BucketBrowseService BucketBrowseService { get; set; } = default!;
     [Inject] private NavigationManager Navigation { get; set; } = default!;
-    [Inject] private IHttpContextAccessor HttpContextAccessor { get; set; } = default!;
+    [Inject] private AuthenticationStateProvider AuthStateProvider { get; set; } = default!;
     [Inject] private IJSRuntime JS { get; set; } = default!;
 
     [Parameter] public Guid NodeId { get; set; }
@@ -233,12 +234,12 @@ public class BucketDetail : ComponentBase
 
     protected override async Task OnInitializedAsync()
     {
-        // The user id comes from the standard name-identifier claim. If the claim is missing or
-        // not a GUID, TryParse leaves _currentUserId as Guid.Empty, and listing and upload calls
-        // still run with that value.
-        var idClaim = HttpContextAccessor.HttpContext?.User.FindFirst(
+        // The user id comes from the standard name-identifier claim of the authentication state,
+        // which the interactive circuit carries too. If the claim is missing or not a GUID, the
+        // page is denied.
+        var idClaim = (await AuthStateProvider.GetAuthenticationStateAsync()).User.FindFirst(
             "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value;
-        Guid.TryParse(idClaim, out _currentUserId);
+        if (!Guid.TryParse(idClaim, out _currentUserId)) { Navigation.NavigateTo("/403"); return; }
 
         // Resolve by node+slug from the node's buckets, returning to the list
         // if this bucket doesn't belong to the given node.
@@ -253,15 +254,18 @@ public class BucketDetail : ComponentBase
     {
         _prefix = value ?? "";
         // Each keystroke starts a fresh listing from the first page, and paging state is replaced.
-        // A slower earlier response can finish after a later one and overwrite it.
+        // A slower earlier response that finishes after a later one is dropped by LoadObjects.
         await LoadObjects();
     }
 
     private async Task LoadObjects()
     {
         if (_bucket is null) return;
+        var prefix = _prefix;
         var result = await BucketBrowseService.ListObjectsAsync(_bucket.Id, _currentUserId,
-            string.IsNullOrWhiteSpace(_prefix) ? null : _prefix);
+            string.IsNullOrWhiteSpace(prefix) ? null : prefix);
+        // The filter changed while this listing ran; the listing for the new filter wins.
+        if (prefix != _prefix) return;
         // A null result from the browse service is taken to mean the user has no bucket access
         // key. The list is set to an empty, non-null value so the render path shows the access-key
         // prompt instead of "Loading objects...".
@@ -282,9 +286,11 @@ public class BucketDetail : ComponentBase
         // Paging needs both a resolved bucket and a continuation token. Without a token there is
         // no next page, so the call is skipped.
         if (_bucket is null || _nextToken is null) return;
+        var prefix = _prefix;
         var result = await BucketBrowseService.ListObjectsAsync(_bucket.Id, _currentUserId,
-            string.IsNullOrWhiteSpace(_prefix) ? null : _prefix, _nextToken);
-        if (result is null) return;
+            string.IsNullOrWhiteSpace(prefix) ? null : prefix, _nextToken);
+        // A page for a filter that has since changed is not appended to the new listing.
+        if (result is null || prefix != _prefix) return;
         // Appends to the list built by LoadObjects, relying on it having run first. A null result
         // here leaves the current list and token untouched rather than marking access as denied.
         _objects!.AddRange(result.Value.Objects);

@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Http;
@@ -20,7 +21,7 @@ namespace GameCore.Master.Components.Pages.Storage;
 public class BucketList : ComponentBase
 {
     [Inject] private NavigationManager Navigation { get; set; } = default!;
-    [Inject] private IHttpContextAccessor HttpContextAccessor { get; set; } = default!;
+    [Inject] private AuthenticationStateProvider AuthStateProvider { get; set; } = default!;
     [Inject] private NodeService NodeService { get; set; } = default!;
     [Inject] private BucketService BucketService { get; set; } = default!;
 
@@ -354,11 +355,12 @@ public class BucketList : ComponentBase
 
     protected override async Task OnInitializedAsync()
     {
-        // The user id comes from the NameIdentifier claim of the current HTTP context. If the
-        // claim is missing or is not a Guid, _currentUserId keeps its default value.
-        var userIdClaim = HttpContextAccessor.HttpContext?.User
+        // The user id comes from the NameIdentifier claim of the authentication state, which the
+        // interactive circuit carries too. If the claim is missing or is not a Guid, the page is
+        // denied.
+        var userIdClaim = (await AuthStateProvider.GetAuthenticationStateAsync()).User
             .FindFirst(ClaimTypes.NameIdentifier)?.Value;
-        Guid.TryParse(userIdClaim, out _currentUserId);
+        if (!Guid.TryParse(userIdClaim, out _currentUserId)) { Navigation.NavigateTo("/403"); return; }
 
         await LoadData();
     }
