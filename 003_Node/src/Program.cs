@@ -54,9 +54,10 @@ app.Use(async (context, next) => {
         var expectedKey = apiKey ?? "";
         var keyBytes = System.Text.Encoding.UTF8.GetBytes(key);
         var expectedBytes = System.Text.Encoding.UTF8.GetBytes(expectedKey);
+        // An empty or absent configured key lets no request in.
         // FixedTimeEquals compares equal-length inputs in time that does not depend on where they
         // differ. Comparing the lengths first only short-circuits on a mismatch.
-        if (keyBytes.Length != expectedBytes.Length || !System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(keyBytes, expectedBytes)) {
+        if (expectedBytes.Length == 0 || keyBytes.Length != expectedBytes.Length || !System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(keyBytes, expectedBytes)) {
             context.Response.StatusCode = 401;
             await context.Response.WriteAsync("Unauthorized");
             return;

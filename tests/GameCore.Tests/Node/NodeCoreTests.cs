@@ -49,6 +49,10 @@ public class NodeCoreTests : NodeTestHost
         Assert.Equal("4242", buildId);
         await WaitFor("InstallProgress", a => (int)a[0]! == 45 && (string)a[1]! == "downloading");
 
+        // A file another process holds locked fails the backup, and no partial archive stays as a backup.
+        using (File.Open(script, FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.StartsWith("Backup failed", await node.InvokeAsync<string>("BackupServer", serverId, "game", Timeout));
+        Assert.Empty(Directory.GetFiles(Path.Combine(serverDir, "Backups")));
         var backup = await node.InvokeAsync<string>("BackupServer", serverId, "game", Timeout);
         Assert.StartsWith("Backup created: Backups/backup_", backup);
         await WaitFor("BackupComplete");
@@ -70,5 +74,18 @@ public class NodeCoreTests : NodeTestHost
         using var right = new HttpRequestMessage(HttpMethod.Get, $"{NodeUrl}/api/files/list?path=");
         right.Headers.Add("X-Api-Key", "node-key");
         Assert.Equal(HttpStatusCode.OK, (await http.SendAsync(right)).StatusCode);
+    }
+
+    [Fact]
+    public async Task FileApi_WithNoApiKeySet_RefusesRequestWithoutKey()
+    {
+        StartNode("--License:Key=some-key", "--Node:ApiKey=");
+        using var http = new HttpClient();
+        for (var i = 0; ; i++)
+        {
+            try { (await http.GetAsync($"{NodeUrl}/health")).EnsureSuccessStatusCode(); break; }
+            catch (HttpRequestException) when (i < 100) { await Task.Delay(100); }
+        }
+        Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync($"{NodeUrl}/api/files/list?path=")).StatusCode);
     }
 }

@@ -223,6 +223,7 @@ public class FileSystemService
         // The timestamp has one-second resolution, so two backups with the same name in the same
         // second target the same file. Create mode then fails, and the catch below reports it.
         var backupFile = Path.Combine(backupsDir, $"{backupName}_{DateTime.UtcNow:yyyyMMdd_HHmmss}.zip");
+        var archiveCreated = false;
 
         try
         {
@@ -230,6 +231,7 @@ public class FileSystemService
             await Task.Run(() =>
             {
                 using var archive = System.IO.Compression.ZipFile.Open(backupFile, System.IO.Compression.ZipArchiveMode.Create);
+                archiveCreated = true;
                 var dirInfo = new DirectoryInfo(serverPath);
                 foreach (var file in dirInfo.GetFiles("*", SearchOption.AllDirectories))
                 {
@@ -258,8 +260,10 @@ public class FileSystemService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Failed to create backup for {Path}", serverPath);
-            // The failure message is built from the exception text. A partly written archive may
-            // remain in Backups.
+            // The failure message is built from the exception text. A partly written archive is
+            // deleted so it is neither kept, pruned against nor restored as a backup; an existing
+            // archive that made Create fail is left alone.
+            if (archiveCreated) File.Delete(backupFile);
             return ($"Backup failed: {ex.Message}", null);
         }
     }
