@@ -60,6 +60,14 @@ public class NodeStorageTests : NodeTestHost
         var page2 = (await S3Async("GET", "/b1", "continuation-token=a%2Fy.txt&delimiter=%2F&list-type=2&max-keys=2", "AK1", "secret1")).Body;
         Assert.Contains("<Key>b c.txt</Key>", page2);
         Assert.Contains("<IsTruncated>false</IsTruncated>", page2);
+        // A prefix holding more keys than max-keys is listed once: the token skips all its keys.
+        Assert.Contains("<NextContinuationToken>a/y.txt</NextContinuationToken>", (await S3Async("GET", "/b1", "delimiter=%2F&list-type=2&max-keys=1", "AK1", "secret1")).Body);
+
+        // Concurrent puts each add their size to the bucket's usage.
+        await Task.WhenAll(Enumerable.Range(0, 100).Select(i => S3Async("PUT", $"/b1/p/{i}.txt", "", "AK1", "secret1", "hello")));
+        Calls.Clear();
+        Assert.Equal(204, (await S3Async("DELETE", "/b1/p/0.txt", "", "AK1", "secret1")).Status);
+        await WaitFor("ReportBucketUsage", a => (Guid)a[0]! == bucketId && (long)a[1]! == 510);
 
         Assert.Contains("SignatureDoesNotMatch", (await S3Async("GET", "/b1", "", "AK1", "wrong")).Body);
         Assert.Contains("InvalidAccessKeyId", (await S3Async("GET", "/b1", "", "AK9", "secret1")).Body);

@@ -45,15 +45,24 @@ public class S3Service
     public async Task<long> GetUsedBytesAsync(string bucket)
     {
         var usagePath = UsageFilePath(bucket);
-        if (File.Exists(usagePath))
+        // Read under the usage lock, so a read never meets the file half-written by an adjustment.
+        await _usageLock.WaitAsync();
+        try
         {
-            var text = await File.ReadAllTextAsync(usagePath);
-            if (long.TryParse(text, out var cached))
-                return cached;
+            if (File.Exists(usagePath))
+            {
+                var text = await File.ReadAllTextAsync(usagePath);
+                if (long.TryParse(text, out var cached))
+                    return cached;
+            }
+            // A missing or unparsable cache is rebuilt from the object files, and the rebuilt total
+            // is written back as the new cache.
+            return await RecomputeUsedBytesAsync(bucket);
         }
-        // A missing or unparsable cache is rebuilt from the object files, and the rebuilt total is
-        // written back as the new cache.
-        return await RecomputeUsedBytesAsync(bucket);
+        finally
+        {
+            _usageLock.Release();
+        }
     }
 
     private async Task<long> RecomputeUsedBytesAsync(string bucket)
@@ -79,14 +88,17 @@ public class S3Service
 
     private async Task<long> AdjustUsageAsync(string bucket, long baseline, long delta)
     {
-        // Serialises writes of the usage file; the baseline was read outside the lock, so the lock
-        // orders writes but does not merge concurrent adjustments.
+        // Serialises adjustments of the usage file; the cached total is re-read under the lock so
+        // concurrent adjustments all apply, and the baseline read before the write stands in only
+        // when no cache is readable.
         await _usageLock.WaitAsync();
         try
         {
+            var usagePath = UsageFilePath(bucket);
+            var current = File.Exists(usagePath) && long.TryParse(await File.ReadAllTextAsync(usagePath), out var cached) ? cached : baseline;
             // Clamped at zero so a stale cache plus a negative delta can never record negative
             // usage.
-            var updated = Math.Max(0, baseline + delta);
+            var updated = Math.Max(0, current + delta);
             await WriteUsageAsync(bucket, updated);
             return updated;
         }
@@ -279,6 +291,8 @@ public class S3Service
                     var cp = prefix + remainder[..(delimIndex + delimiter.Length)];
                     commonPrefixes.Add(cp);
                     taken++;
+                    // The prefix absorbs every following key under it, so no later page repeats it.
+                    for (; i + 1 < allKeys.Count && allKeys[i + 1].StartsWith(cp, StringComparison.Ordinal); i++) taken++;
                     continue;
                 }
             }
