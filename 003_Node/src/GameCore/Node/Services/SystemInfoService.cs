@@ -77,7 +77,7 @@ public class SystemInfoService
                 }
             }
         }
-        catch { }
+        catch (Exception ex) { _logger.LogError(ex, "Error getting CPU usage"); }
         
         return 0;
     }
