@@ -554,7 +554,6 @@ public class GitRepoService
         if (!response.IsSuccessStatusCode)
         {
             response.Dispose();
-            client.Dispose();
             return null;
         }
         var stream = await response.Content.ReadAsStreamAsync();

@@ -11,6 +11,7 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Http;
 using Microsoft.JSInterop;
 using System.Security.Claims;
+using System.Text.RegularExpressions;
 
 namespace GameCore.Master.Components.Pages.Git;
 
@@ -707,7 +708,7 @@ public class GitRepoDetail : ComponentBase
     private static bool IsSafeLinkTarget(string? url)
     {
         var head = (url ?? "").Split('/', '?', '#')[0];
-        return !head.Contains(':') || System.Text.RegularExpressions.Regex.IsMatch(head, "^(https?|mailto):", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        return !head.Contains(':') || Regex.IsMatch(head, "^(https?|mailto):", RegexOptions.IgnoreCase);
     }
 
     private void SelectCodeTab()
