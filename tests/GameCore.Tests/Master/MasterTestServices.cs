@@ -56,7 +56,7 @@ public static class MasterTestServices
     public static async Task<(Process Master, HttpClient Http, string LoginPage, string Dir)> StartMasterAsync()
     {
         var configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/'))!);
-        var dll = Path.Combine(TestSupport.RepoRoot(), "002_GameCore", "bin", configuration, "net10.0", "GameCore.Master.dll");
+        var dll = Path.Combine(TestSupport.RepoRoot(), "GameCore.Master", "bin", configuration, "net10.0", "GameCore.Master.dll");
         var dir = Directory.CreateTempSubdirectory("gc-master-").FullName;
         var url = TestSupport.FreeUrl();
         var master = Process.Start(new ProcessStartInfo("dotnet")
