@@ -22,8 +22,8 @@ public static class S3Endpoints
             if (!exists) continue;
             // The creation date is read from the bucket directory's file-system timestamp, so it
             // follows that directory's creation time.
-            var ct = Directory.GetCreationTimeUtc(Path.Combine(s3.BucketsRoot, grant.BucketSlug));
-            buckets.Add((grant.BucketSlug, ct));
+            var created = Directory.GetCreationTimeUtc(Path.Combine(s3.BucketsRoot, grant.BucketSlug));
+            buckets.Add((grant.BucketSlug, created));
         }
 
         var ns = XNamespace.Get("http://s3.amazonaws.com/doc/2006-03-01/");
@@ -155,10 +155,10 @@ public static class S3Endpoints
             return;
         }
 
-        var (etag, size) = result.Value;
+        var (etag, bucketUsedBytes) = result.Value;
 
-        // Post-write size check
-        if (quota.HasValue && size > quota.Value)
+        // Post-write usage check
+        if (quota.HasValue && bucketUsedBytes > quota.Value)
         {
             // The object is already on disk at this point, so it is removed before the error is
             // returned; a failure here still leaves the quota error in place.
@@ -167,9 +167,9 @@ public static class S3Endpoints
             return;
         }
 
-        // Report updated size
+        // Report updated usage
         if (meta is not null)
-            await hub.InvokeAsync("ReportBucketUsage", meta.BucketId, size);
+            await hub.InvokeAsync("ReportBucketUsage", meta.BucketId, bucketUsedBytes);
 
         ctx.Response.Headers.ETag = $"\"{etag}\"";
         ctx.Response.StatusCode = 200;
@@ -237,11 +237,11 @@ public static class S3Endpoints
         if (auth is null) return;
         if (!await RequirePermissionAsync(ctx, auth, bucket, AccessLevel.ReadWrite)) return;
 
-        var freedBytes = await s3.DeleteObjectAsync(bucket, key);
-        // Usage is reported only when bytes were actually freed and the bucket's metadata is
-        // cached; a missing key still answers 204.
-        if (freedBytes.HasValue && cache.TryGetBucketMeta(bucket, out var meta) && meta is not null)
-            await hub.InvokeAsync("ReportBucketUsage", meta.BucketId, freedBytes.Value);
+        var bucketUsedBytes = await s3.DeleteObjectAsync(bucket, key);
+        // Usage is reported whenever the store returns the bucket's usage (a safe key and no
+        // failure) and the bucket's metadata is cached; a missing key still answers 204.
+        if (bucketUsedBytes.HasValue && cache.TryGetBucketMeta(bucket, out var meta) && meta is not null)
+            await hub.InvokeAsync("ReportBucketUsage", meta.BucketId, bucketUsedBytes.Value);
 
         ctx.Response.StatusCode = 204;
     }
