@@ -218,7 +218,7 @@ public class FileSystemService
         if (!Directory.Exists(serverPath))
             return ("Server directory not found", null);
 
-        var backupsDir = Path.Combine(serverPath!, "Backups");
+        var backupsDir = Path.Combine(serverPath, "Backups");
         Directory.CreateDirectory(backupsDir);
         // The timestamp has one-second resolution, so two backups with the same name in the same
         // second target the same file. Create mode then fails, and the catch below reports it.
@@ -245,7 +245,7 @@ public class FileSystemService
                         continue;
                     // Entry names are relative to the server folder, which is the same base that
                     // restore resolves them against.
-                    var entryName = Path.GetRelativePath(serverPath!, file.FullName);
+                    var entryName = Path.GetRelativePath(serverPath, file.FullName);
                     archive.CreateEntryFromFile(file.FullName, entryName);
                 }
             });
