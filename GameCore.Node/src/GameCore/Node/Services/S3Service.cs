@@ -273,8 +273,8 @@ public class S3Service
         var commonPrefixes = new SortedSet<string>(StringComparer.Ordinal);
         int taken = 0;
 
-        // The loop stops once maxKeys entries or common prefixes are taken; a maxKeys of zero or
-        // less takes nothing.
+        // The loop stops once at least maxKeys keys are taken (a common prefix takes every key it
+        // absorbs); a maxKeys of zero or less takes nothing.
         for (int i = startIndex; i < allKeys.Count && taken < maxKeys; i++)
         {
             var key = allKeys[i];
