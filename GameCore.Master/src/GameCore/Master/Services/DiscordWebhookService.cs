@@ -68,7 +68,7 @@ public class DiscordWebhookService
     /// <summary>
     /// Send notification when a server starts
     /// </summary>
-    public async Task NotifyServerStartedAsync(GameCore.Master.Models.Server server)
+    public async Task NotifyServerStartedAsync(Server server)
     {
         // A missing setting means enabled. bool.Parse accepts only "true" or "false" (any case),
         // so any other stored value throws here, outside SendEmbedAsync's catch. A non-null
@@ -89,7 +89,7 @@ public class DiscordWebhookService
     /// <summary>
     /// Send notification when a server stops
     /// </summary>
-    public async Task NotifyServerStoppedAsync(GameCore.Master.Models.Server server)
+    public async Task NotifyServerStoppedAsync(Server server)
     {
         var enabled = bool.Parse(await _settingsService.GetValueAsync("Discord:NotifyServerStop") ?? "true");
         var shouldNotify = server.NotifyOnStop ?? enabled;
@@ -107,7 +107,7 @@ public class DiscordWebhookService
     /// <summary>
     /// Send notification when a server crashes
     /// </summary>
-    public async Task NotifyServerCrashedAsync(GameCore.Master.Models.Server server, int exitCode, string? lastOutput = null)
+    public async Task NotifyServerCrashedAsync(Server server, int exitCode, string? lastOutput = null)
     {
         var enabled = bool.Parse(await _settingsService.GetValueAsync("Discord:NotifyServerCrash") ?? "true");
         var shouldNotify = server.NotifyOnCrash ?? enabled;

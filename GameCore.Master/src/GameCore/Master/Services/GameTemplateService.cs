@@ -41,7 +41,7 @@ public class GameTemplateService
         try
         {
             // Validate
-            GameCore.Shared.DTOs.GameCatalog.LoadCustomGames(json);
+            GameCatalog.LoadCustomGames(json);
 
             // Validation runs before this write, so JSON that LoadCustomGames rejects never
             // replaces the existing file.
