@@ -11,7 +11,7 @@ using GameCore.Master.Models;
 namespace GameCore.Master.Services;
 
 /// <summary>
-/// Browses and deletes objects in a user's own bucket by proxying a
+/// Lists, downloads, uploads and deletes objects in a user's own bucket by proxying a
 /// SigV4-signed request to the hosting node, signed with the user's access key.
 /// </summary>
 public class BucketBrowseService
