@@ -16,7 +16,7 @@ using System.Text.RegularExpressions;
 namespace GameCore.Master.Components.Pages.Git;
 
 [Route("/git/{Slug}")]
-[GitRepoDetail.InteractiveServerRenderMode]
+[InteractiveServerRenderMode]
 public class GitRepoDetail : ComponentBase
 {
     [Inject] private IJSRuntime JS { get; set; } = null!;

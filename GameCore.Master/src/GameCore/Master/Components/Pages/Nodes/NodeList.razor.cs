@@ -16,7 +16,7 @@ namespace GameCore.Master.Components.Pages.Nodes;
 /// </summary>
 [Authorize]
 [Route("/nodes")]
-[NodeList.InteractiveServerRenderMode]
+[InteractiveServerRenderMode]
 public class NodeList : ComponentBase
 {
     [Inject] private LicensingService LicensingService { get; set; } = default!;
@@ -419,7 +419,7 @@ public class NodeList : ComponentBase
     }
 
     /// <summary>
-    /// This is the nested class that [NodeList.InteractiveServerRenderMode] above refers to. It
+    /// This is the nested class that [InteractiveServerRenderMode] above refers to. It
     /// puts the page in interactive server mode, which the onclick and onchange handlers need in
     /// order to run.
     /// </summary>

@@ -13,7 +13,7 @@ namespace GameCore.Master.Components.Pages.Settings;
 
 [Authorize]
 [Route("/settings")]
-[Settings.InteractiveServerModeAttribute]
+[InteractiveServerRenderMode]
 public class Settings : ComponentBase
 {
     [Inject] private UpdateService UpdateService { get; set; } = default!;
@@ -567,7 +567,7 @@ public class Settings : ComponentBase
         }
     }
 
-    private sealed class InteractiveServerModeAttribute : RenderModeAttribute
+    private sealed class InteractiveServerRenderModeAttribute : RenderModeAttribute
     {
         public override IComponentRenderMode Mode => RenderMode.InteractiveServer;
     }

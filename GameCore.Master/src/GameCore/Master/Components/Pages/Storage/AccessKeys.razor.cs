@@ -11,7 +11,7 @@ using Microsoft.AspNetCore.Http;
 namespace GameCore.Master.Components.Pages.Storage;
 
 [Route("/storage/keys")]
-[AccessKeys.ServerRenderModeAttribute]
+[InteractiveServerRenderMode]
 public class AccessKeys : ComponentBase
 {
     [Inject]
@@ -317,7 +317,7 @@ public class AccessKeys : ComponentBase
         Navigation.NavigateTo("/storage");
     }
 
-    private sealed class ServerRenderModeAttribute : RenderModeAttribute
+    private sealed class InteractiveServerRenderModeAttribute : RenderModeAttribute
     {
         public override IComponentRenderMode Mode => RenderMode.InteractiveServer;
     }

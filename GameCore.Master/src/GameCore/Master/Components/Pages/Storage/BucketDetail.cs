@@ -16,7 +16,7 @@ using Microsoft.JSInterop;
 namespace GameCore.Master.Components.Pages.Storage;
 
 [Route("/storage/{NodeId:guid}/{Slug}")]
-[BucketDetail.InteractiveServerRenderModeAttribute]
+[InteractiveServerRenderMode]
 public class BucketDetail : ComponentBase
 {
     [Inject] private BucketService BucketService { get; set; } = default!;

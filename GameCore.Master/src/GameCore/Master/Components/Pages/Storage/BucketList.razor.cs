@@ -17,7 +17,7 @@ namespace GameCore.Master.Components.Pages.Storage;
 /// render tree by hand rather than from Razor markup.
 /// </summary>
 [Route("/storage")]
-[BucketList.InteractiveServerRenderMode]
+[InteractiveServerRenderMode]
 public class BucketList : ComponentBase
 {
     [Inject] private NavigationManager Navigation { get; set; } = default!;
