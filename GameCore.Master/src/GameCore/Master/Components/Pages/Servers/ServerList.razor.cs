@@ -76,7 +76,7 @@ public partial class ServerList : ComponentBase, IDisposable
         var user = authState.User;
         if (user?.Identity?.IsAuthenticated == true)
         {
-            var idStr = user.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value;
+            var idStr = user.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value;
             if (Guid.TryParse(idStr, out var id)) _currentUserId = id;
 
             _isAdmin = user.IsInRole("Admin") || user.IsInRole("NodeAdmin");

@@ -238,7 +238,7 @@ public class BucketDetail : ComponentBase
         // which the interactive circuit carries too. If the claim is missing or not a GUID, the
         // page is denied.
         var idClaim = (await AuthStateProvider.GetAuthenticationStateAsync()).User.FindFirst(
-            "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value;
+            System.Security.Claims.ClaimTypes.NameIdentifier)?.Value;
         if (!Guid.TryParse(idClaim, out _currentUserId)) { Navigation.NavigateTo("/403"); return; }
 
         // Resolve by node+slug from the node's buckets, returning to the list
