@@ -284,10 +284,10 @@ public class AccessTokens : ComponentBase
         // the entered values and can retry.
         if (result is null) return;
 
-        // Item2 of the service result is the plain token text. It exists only in this field: the
+        // RawToken of the service result is the plain token text. It exists only in this field: the
         // banner shows it until Acknowledge sets it to null, and a reload of the page does not
         // bring it back.
-        _newToken = result.Value.Item2;
+        _newToken = result.Value.RawToken;
         CloseCreateModal();
         // The list is reloaded after _newToken is set, so the new row and the one-time banner
         // appear in the same render.
