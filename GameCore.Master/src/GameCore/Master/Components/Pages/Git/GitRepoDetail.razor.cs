@@ -81,11 +81,8 @@ public class GitRepoDetail : ComponentBase
     /// </summary>
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        RenderFragment titleContent = RenderTitle;
-        RenderFragment headerActions = RenderHeaderActions;
-
         builder.OpenComponent<PageTitle>(0);
-        builder.AddComponentParameter(1, "ChildContent", titleContent);
+        builder.AddComponentParameter(1, "ChildContent", (RenderFragment)RenderTitle);
         builder.CloseComponent();
 
         builder.OpenComponent<PageHeader>(5);
@@ -93,7 +90,7 @@ public class GitRepoDetail : ComponentBase
         // While _repo is still null this renders as " · Public", because the null branch name
         // concatenates as empty and IsPrivate falls back to false.
         builder.AddComponentParameter(7, "Subtitle", _repo?.DefaultBranch + " · " + ((_repo?.IsPrivate ?? false) ? "Private" : "Public"));
-        builder.AddComponentParameter(8, "Actions", headerActions);
+        builder.AddComponentParameter(8, "Actions", (RenderFragment)RenderHeaderActions);
         builder.CloseComponent();
 
         // Everything below reads _repo with the null-forgiving operator, so this early return must
