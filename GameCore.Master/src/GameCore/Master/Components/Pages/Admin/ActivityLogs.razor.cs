@@ -32,7 +32,7 @@ public partial class ActivityLogs : ComponentBase
         var a = action.ToLower();
         // Arms are tested top to bottom and the first match wins, so an action containing two
         // keywords takes the earlier arm's colour.
-        var v = a switch
+        var colour = a switch
         {
             _ when a.Contains("start") => "accent",
             _ when a.Contains("stop") => "danger",
@@ -42,7 +42,7 @@ public partial class ActivityLogs : ComponentBase
             _ when a.Contains("login") || a.Contains("logout") => "outline",
             _ => "neutral"
         };
-        return $"tag tag-{v}";
+        return $"tag tag-{colour}";
     }
 
     private static string GetActionIcon(string action)
