@@ -1,7 +1,4 @@
 namespace GameCore.Master.Services;
 
-/// <summary>One object of a bucket listing (BucketBrowseService builds it, BucketDetail reads Modified).</summary>
-public record BucketObjectEntry(string Key, long Size, DateTime LastModified)
-{
-    public DateTime Modified => LastModified;
-}
+/// <summary>One object of a bucket listing (BucketBrowseService builds it, BucketDetail shows it).</summary>
+public record BucketObjectEntry(string Key, long Size, DateTime LastModified);

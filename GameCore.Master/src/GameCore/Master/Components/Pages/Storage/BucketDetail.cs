@@ -188,7 +188,7 @@ public class BucketDetail : ComponentBase
                     builder.AddAttribute(72, "class", "text-muted");
                     // The timestamp is formatted as stored, with no time-zone conversion applied
                     // here.
-                    builder.AddContent(73, obj.Modified.ToString("yyyy-MM-dd HH:mm"));
+                    builder.AddContent(73, obj.LastModified.ToString("yyyy-MM-dd HH:mm"));
                     builder.CloseElement();
 
                     builder.OpenElement(74, "td");
