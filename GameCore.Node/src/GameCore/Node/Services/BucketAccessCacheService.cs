@@ -22,7 +22,7 @@ public class BucketAccessCacheService
     {
         _s3 = s3;
         _logger = logger;
-        _cachePath = Path.Combine(s3.BucketsRoot, ".gcmeta", "access.json");
+        _cachePath = Path.Combine(s3.BucketsRoot, S3Service.MetaFolderName, "access.json");
     }
 
     public async Task LoadAsync()

@@ -9,7 +9,7 @@ public class S3Service
 {
     private readonly ILogger<S3Service> _logger;
     private readonly SemaphoreSlim _usageLock = new(1, 1);
-    private const string MetaFolderName = ".gcmeta";
+    public const string MetaFolderName = ".gcmeta";
     private const string UsageFileName = "usage.total";
 
     public string BucketsRoot { get; }
